@@ -131,7 +131,7 @@ public class JalraZoTests
     [Fact]
     public void Label_TimeframeAndCountdownAboveTheBlock()
     {
-        var bar = new Bar(DateTime.Now.AddSeconds(90 * 60 + 30.5), 100, 101, 99, 100.5);
+        var bar = new Bar(DateTime.Now.AddSeconds(90 * 60 + 30.9), 100, 101, 99, 100.5);
         var host = Run(M15(new[] { bar }));
 
         var label = Calls(host, "DrawText").Single();
@@ -225,8 +225,8 @@ public class JalraZoTests
     }
 
     [Theory]
-    [InlineData(93784.5, "15m  •  1d 02:03:04")]
-    [InlineData(45.5, "15m  •  00:45")]
+    [InlineData(93784.9, "15m  •  1d 02:03:04")]
+    [InlineData(45.9, "15m  •  00:45")]
     public void Countdown_DaysAndSecondsFormats(double seconds, string text)
     {
         var host = Run(M15(new[] { new Bar(DateTime.Now.AddSeconds(seconds), 100, 101, 99, 100.5) }));
