@@ -187,7 +187,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if (BarsInProgress != 0 && BarsInProgress != t.Bip)
                     continue;
 
-                RefreshCache(t);
+                // OnRender reads and refreshes the same cache on the UI thread.
+                lock (t)
+                    RefreshCache(t);
                 anyChanged = true;
             }
 
@@ -402,15 +404,20 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if (t == null || !t.Enabled || t.Bip < 1)
                     continue;
 
-                // Render can run before OnBarUpdate has filled a cache, so a read is tried here
-                // first.
-                if (t.CacheCount < 1)
-                    RefreshCache(t);
+                float blockW;
+                // The data thread writes this cache in OnBarUpdate, so it is held while read here.
+                lock (t)
+                {
+                    // Render can run before OnBarUpdate has filled a cache, so a read is tried here
+                    // first.
+                    if (t.CacheCount < 1)
+                        RefreshCache(t);
 
-                if (t.CacheCount < 1)
-                    continue;
+                    if (t.CacheCount < 1)
+                        continue;
 
-                float blockW = RenderTimeframe(chartControl, chartScale, t, x, pxPerBar);
+                    blockW = RenderTimeframe(chartControl, chartScale, t, x, pxPerBar);
+                }
                 // Each block is followed by EspacoEntreTimeframes bars of space. Timeframes with
                 // nothing cached take no room.
                 x += blockW + Math.Max(0, EspacoEntreTimeframes) * pxPerBar;
@@ -717,11 +724,15 @@ namespace NinjaTrader.NinjaScript.Indicators
                 {
                     case BarsPeriodType.Second:
                     case BarsPeriodType.Minute:
+                        // Contagem até o horário do candle mais recente do timeframe.
+                        close = barTime;
+                        break;
                     case BarsPeriodType.Day:
                     case BarsPeriodType.Week:
                     case BarsPeriodType.Month:
-                        // Contagem até o horário do candle mais recente do timeframe.
-                        close = barTime;
+                        // These bars are stamped with their trading day's date, so the count runs
+                        // to the end of that trading day.
+                        close = new SessionIterator(Bars).GetTradingDayEndLocal(barTime);
                         break;
                     default:
                         return "";

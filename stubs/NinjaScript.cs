@@ -111,6 +111,17 @@ namespace NinjaTrader.Data
 
         public int Count { get; }
     }
+
+    /// <summary>The chart's trading hours: here every calendar day is one whole trading day.</summary>
+    public sealed class SessionIterator
+    {
+        public SessionIterator(Bars bars) { }
+
+        public DateTime GetTradingDayEndLocal(DateTime tradingDay)
+        {
+            return tradingDay.Date.AddDays(1);
+        }
+    }
 }
 
 namespace NinjaTrader.Cbi

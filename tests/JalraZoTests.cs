@@ -235,6 +235,16 @@ public class JalraZoTests
     }
 
     [Fact]
+    public void Countdown_DailyBarRunsToTheEndOfItsTradingDay()
+    {
+        var host = Run((t, p) => new[] { new Bar(DateTime.Today.AddDays(1), 100, 101, 99, 100.5) }, "Timeframe1Base=Day", "Timeframe1Periodo=1", "AtivarTimeframe2=false");
+
+        TimeSpan left = DateTime.Today.AddDays(2) - DateTime.Now;
+        string text = Calls(host, "DrawText").Single().Text;
+        Assert.Contains(text, new[] { left, left.Add(TimeSpan.FromSeconds(1)) }.Select(s => "1D  •  1d " + s.ToString(@"hh\:mm\:ss")));
+    }
+
+    [Fact]
     public void FeaturesOff_DrawOnlyTheBodies()
     {
         var host = Run(M15(Rising(2)), "MostrarPavios=false", "EspessuraBorda=0", "MostrarLabelTimeframe=false", "MostrarContagemRegressiva=false");
