@@ -22,6 +22,8 @@ namespace NinjaTrader.NinjaScript.Indicators
     public class JalraZo : Indicator
     {
         private TfRuntime[] _tf;
+        // Trading hours of the chart, read by the countdown of day, week and month bars.
+        private SessionIterator _sessions;
 
         private SharpDX.Direct2D1.Brush _dxAlta;
         private SharpDX.Direct2D1.Brush _dxBaixa;
@@ -142,6 +144,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // Caches are sized only after DataLoaded, once the Configure pass has fixed each
                 // Count.
                 EnsureAllCacheSizes();
+                _sessions = new SessionIterator(Bars);
             }
             else if (State == State.Terminated)
             {
@@ -732,7 +735,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     case BarsPeriodType.Month:
                         // These bars are stamped with their trading day's date, so the count runs
                         // to the end of that trading day.
-                        close = new SessionIterator(Bars).GetTradingDayEndLocal(barTime);
+                        close = _sessions.GetTradingDayEndLocal(barTime);
                         break;
                     default:
                         return "";
