@@ -580,16 +580,16 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // Cache[i + 2] is the oldest of the three bars, so this index is the leftmost
                 // slot. The zone runs from its left edge to the right edge of Cache[i]'s body.
                 // With n = 10 and i = 0 that is slots 7 to 9.
-                int newestEtapaLocalIndex = n - 1 - (i + 2);
-                int middleEtapaRightLocalIndex = n - 1 - i;
+                int oldestLocalIndex = n - 1 - (i + 2);
+                int newestLocalIndex = n - 1 - i;
 
-                float x1 = startX + newestEtapaLocalIndex * slotW;
-                float x2 = startX + middleEtapaRightLocalIndex * slotW + bodyW;
+                float x1 = startX + oldestLocalIndex * slotW;
+                float x2 = startX + newestLocalIndex * slotW + bodyW;
 
                 double zoneTopVal;
                 double zoneBotVal;
                 SharpDX.Direct2D1.Brush zoneBrush;
-                SharpDX.Direct2D1.Brush linhaMentBrush;
+                SharpDX.Direct2D1.Brush midlineBrush;
 
                 if (bullish)
                 {
@@ -598,14 +598,14 @@ namespace NinjaTrader.NinjaScript.Indicators
                     zoneTopVal = t.Cache[i].L;
                     zoneBotVal = t.Cache[i + 2].H;
                     zoneBrush = _dxFvgAlta;
-                    linhaMentBrush = _dxMidAlta;
+                    midlineBrush = _dxMidAlta;
                 }
                 else
                 {
                     zoneTopVal = t.Cache[i + 2].L;
                     zoneBotVal = t.Cache[i].H;
                     zoneBrush = _dxFvgBaixa;
-                    linhaMentBrush = _dxMidBaixa;
+                    midlineBrush = _dxMidBaixa;
                 }
 
                 float yTop = chartScale.GetYByValue(zoneTopVal);
@@ -619,7 +619,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if (zoneBrush != null)
                     RenderTarget.FillRectangle(rect, zoneBrush);
 
-                if (MostrarMidlineFVG && linhaMentBrush != null && EspessuraMidlineFVG > 0.0)
+                if (MostrarMidlineFVG && midlineBrush != null && EspessuraMidlineFVG > 0.0)
                 {
                     // The midline is the average of the two zone edges. A zone of 100 to 102 gives
                     // 101.
@@ -629,7 +629,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     RenderTarget.DrawLine(
                         new Vector2(x1, y),
                         new Vector2(x2, y),
-                        linhaMentBrush,
+                        midlineBrush,
                         (float)EspessuraMidlineFVG);
                 }
             }
