@@ -233,9 +233,9 @@ namespace NinjaTrader.NinjaScript.Indicators
             EnsureCacheSize(t);
 
             // Lê no máximo o tamanho do cache, limitado às barras realmente existentes.
-            int availableWithPrev = CurrentBars[t.Bip] + 1;
+            int availableBars = CurrentBars[t.Bip] + 1;
             // CurrentBars is -1 before a series has any bar, so nothing is read.
-            if (availableWithPrev < 1)
+            if (availableBars < 1)
             {
                 t.CacheCount = 0;
                 return;
@@ -243,7 +243,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             // At most Cache.Length bars are read, oldest index toRead - 1, using barsAgo indexing
             // where 0 is the current bar.
-            int toRead = Math.Min(t.Cache.Length, availableWithPrev);
+            int toRead = Math.Min(t.Cache.Length, availableBars);
 
             for (int k = 0; k < toRead; k++)
             {
