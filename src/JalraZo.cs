@@ -315,10 +315,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // Percent settings become 0..1 opacity; 75 becomes 0.75. Only body, FVG, frame and
                 // label-background brushes get it. The others keep whatever opacity their Media
                 // brush carries.
-                float opCorpo   = Clamp01((float)OpacidadeCorpo / 100.0f);
-                float opFvg     = Clamp01((float)OpacidadeFVG / 100.0f);
-                float opMold    = Clamp01((float)OpacidadeMoldura / 100.0f);
-                float opLabelBg = Clamp01((float)OpacidadeFundoLabel / 100.0f);
+                float opCorpo   = Clamp01(OpacidadeCorpo / 100.0f);
+                float opFvg     = Clamp01(OpacidadeFVG / 100.0f);
+                float opMold    = Clamp01(OpacidadeMoldura / 100.0f);
+                float opLabelBg = Clamp01(OpacidadeFundoLabel / 100.0f);
 
                 if (_dxAlta      != null) _dxAlta.Opacity      = opCorpo;
                 if (_dxBaixa     != null) _dxBaixa.Opacity     = opCorpo;
@@ -532,7 +532,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             // The frame box is computed even when the frame is hidden, because the label is
             // positioned from frameL, frameR and frameT.
-            float pad = Math.Max(0f, (float)PaddingMoldura);
+            float pad = Math.Max(0f, PaddingMoldura);
             float frameL = minX - pad;
             float frameR = maxX + pad;
             float frameT = minY - pad;
@@ -644,26 +644,23 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             try
             {
-                float fontSize = Math.Max(8f, (float)TamanhoFonteLabel);
+                float fontSize = Math.Max(8f, TamanhoFonteLabel);
                 // The label is at least as wide as the frame. Otherwise it is sized from a rough
                 // 0.55 em per character with a 6 em minimum: font 16 and 20 characters give 16 *
                 // 11 = 176 px.
                 float textW = Math.Max(frameR - frameL, fontSize * Math.Max(6f, text.Length * 0.55f));
                 float textH = fontSize + 10f;
 
-                float wBox = textW;
-                float hBox = textH;
-
                 float centerX = (frameL + frameR) * 0.5f;
-                float left = centerX - wBox * 0.5f;
+                float left = centerX - textW * 0.5f;
                 // The label sits above the frame with a 4 px gap. Its background box extends 4 px
                 // left and right and 2 px above and below the text box.
-                float top  = frameT - hBox - 4f;
+                float top  = frameT - textH - 4f;
 
                 if (_dxFundoLabel != null)
                 {
                     RenderTarget.FillRectangle(
-                        new RectangleF(left - 4f, top - 2f, wBox + 8f, hBox + 4f),
+                        new RectangleF(left - 4f, top - 2f, textW + 8f, textH + 4f),
                         _dxFundoLabel);
                 }
 
@@ -676,7 +673,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 RenderTarget.DrawText(
                     text,
                     fmt,
-                    new RectangleF(left, top, wBox, hBox),
+                    new RectangleF(left, top, textW, textH),
                     _dxLabel,
                     DrawTextOptions.NoSnap,
                     MeasuringMode.Natural);
